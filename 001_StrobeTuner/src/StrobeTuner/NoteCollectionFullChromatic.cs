@@ -1,0 +1,9 @@
+/*
+ * Declares an empty class that implements INoteCollection and adds no members of its own.
+ */
+namespace StrobeTuner
+{
+    class NoteCollectionFullChromatic:INoteCollection
+    {
+    }
+}

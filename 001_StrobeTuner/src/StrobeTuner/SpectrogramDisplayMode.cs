@@ -1,0 +1,9 @@
+namespace StrobeTuner
+{
+    public enum SpectrogramDisplayMode
+    {
+        None,
+        Chart,
+        Roll
+    }
+}
