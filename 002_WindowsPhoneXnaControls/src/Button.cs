@@ -30,7 +30,7 @@ namespace WindowsPhoneXnaControls
 
 		protected int m_selectedFrames;
 
-		public Button(Game game, string textureEnabled, string textureDisabled, string textureSelected, int x, int y, int w, int h, BaseControl parent) :
+		public Button(Game game, string textureEnabled, string textureDisabled, string textureSelected, int x, int y, int w, int h, BaseControl parent = null) :
 			base(game, x, y, w, h, parent)
 		{
 			m_textureEnabled = textureEnabled;
@@ -138,7 +138,7 @@ namespace WindowsPhoneXnaControls
 
 		public event ControlEventHandler SelectionChanged;
 
-		public ToggleButton(Game game, string textureEnabled, string textureDisabled, string textureSelected, int x, int y, int w, int h, BaseControl parent) :
+		public ToggleButton(Game game, string textureEnabled, string textureDisabled, string textureSelected, int x, int y, int w, int h, BaseControl parent = null) :
 			base(game, textureEnabled, textureDisabled, textureSelected, x, y, w, h, parent)
 		{ }
 

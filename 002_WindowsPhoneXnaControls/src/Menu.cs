@@ -42,7 +42,7 @@ namespace WindowsPhoneXnaControls
 			m_menuTransitionCurve = new Curve();
 			m_menuTransitionCurve.Keys.Add(new CurveKey(0, 0));
 			m_menuTransitionCurve.Keys.Add(new CurveKey(1, 1));
-			m_menuTransitionCurve.ComputeTangents(CurveTangent.SmoothSymmetric);
+			m_menuTransitionCurve.ComputeTangents(CurveTangent.Smooth);
 			m_menuTransitionDirection = new Vector2(0, 1);
 			MenuAnchorPoint = new Vector2(0, 0);
 			MenuDirection = new Vector2(1, 1);

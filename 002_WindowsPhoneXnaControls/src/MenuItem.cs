@@ -8,13 +8,13 @@ namespace WindowsPhoneXnaControls
 	{
 		public int CommandId { get; set; }
 
-		public MenuItem(Game game, string textureEnabled, string textureDisabled, string textureSelected, BaseControl parent) :
+		public MenuItem(Game game, string textureEnabled, string textureDisabled, string textureSelected, BaseControl parent = null) :
 			base(game, textureEnabled, textureDisabled, textureSelected, 0, 0, 0, 0, parent)
 		{
 			this.Visible = false;
 		}
 
-		public MenuItem(Game game, MenuItem template, BaseControl parent) :
+		public MenuItem(Game game, MenuItem template, BaseControl parent = null) :
 			base(game, template.m_textureEnabled, template.m_textureDisabled, template.m_textureSelected, 0, 0, 0, 0, parent)
 		{
 			this.Visible = false;

@@ -916,7 +916,7 @@ namespace StrobeTuner
             m_audioCapturer = null;
         }
 
-        protected override void OnExiting(object sender, EventArgs args)
+        protected override void OnExiting(object sender, ExitingEventArgs args)
         {
             base.OnExiting(sender, args);
         }
