@@ -13,7 +13,8 @@ namespace StrobeTuner.Stubs
 {
     public class TouchScreen : GameComponent
     {
-        private static readonly MethodInfo s_addEvent = typeof(TouchPanel).GetMethod("AddEvent", BindingFlags.Static | BindingFlags.NonPublic);
+        private static readonly MethodInfo s_addEvent = typeof(TouchPanel).GetMethod("AddEvent", BindingFlags.Static | BindingFlags.NonPublic, null,
+            new[] { typeof(int), typeof(TouchLocationState), typeof(Vector2), typeof(bool) }, null);
         private bool m_pressed;
 
         public TouchScreen(Game game)

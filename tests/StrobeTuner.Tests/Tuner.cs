@@ -1,0 +1,313 @@
+/*
+ * Launches the tuner as a user does, one process a launch, with the microphone stand-in hearing a
+ * tone that Tone writes, and uses it through the mouse and Escape (the touch-screen and Back-key
+ * stand-ins) with xdotool. What it keeps is read from its isolated store under its own HOME, what
+ * it draws from a picture of its window, and what it opens from its standard output.
+ */
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Threading;
+using System.Xml.Linq;
+using Microsoft.Xna.Framework;
+
+namespace StrobeTuner.Tests
+{
+    class Tuner : IDisposable
+    {
+        private static readonly string s_program = Path.Combine(AppContext.BaseDirectory, "StrobeTuner.dll");
+        private Process m_process;
+        private StringBuilder m_output = new StringBuilder();
+        public string Home { get; set; }
+        public string Window { get; private set; }
+
+        /// <summary>
+        /// Launches the tuner with what the launches before it in this HOME kept, a new install
+        /// when home is null.
+        /// </summary>
+        public Tuner(string home = null)
+        {
+            Tone.Start();
+            Home = home ?? Directory.CreateTempSubdirectory("strobetuner").FullName;
+            ProcessStartInfo start = new ProcessStartInfo("dotnet", new[] { s_program }) { RedirectStandardOutput = true };
+            start.Environment["HOME"] = Home;
+            m_process = Process.Start(start);
+            m_process.OutputDataReceived += (sender, e) => { lock (m_output) { m_output.AppendLine(e.Data); } };
+            m_process.BeginOutputReadLine();
+            string[] window;
+            // the window opens at another size before the game sets its back buffer
+            while ((window = FindWindow("StrobeTuner")) == null || window[1] != "480" || window[2] != "800")
+            {
+                Thread.Sleep(100);
+            }
+            Window = window[0];
+            Run("xdotool windowmove " + Window + " 0 0 windowfocus " + Window);
+            Thread.Sleep(1500);
+        }
+
+        /// <summary>
+        /// A new install whose state.xml holds these attributes, written by a first launch.
+        /// </summary>
+        public static Tuner Installed(string state)
+        {
+            string home;
+            using (Tuner first = new Tuner())
+            {
+                first.Quit();
+                home = first.Home;
+                first.Home = null;
+            }
+            File.WriteAllText(StateFile(home), "<?xml version=\"1.0\" encoding=\"utf-8\"?><StrobeTunerSettings " + state + " />");
+            return new Tuner(home);
+        }
+
+        public void Dispose()
+        {
+            if (!m_process.HasExited)
+            {
+                m_process.Kill();
+            }
+            m_process.WaitForExit();
+            if (Home != null)
+            {
+                Directory.Delete(Home, true);
+            }
+        }
+
+        public string Output
+        {
+            get { lock (m_output) { return m_output.ToString(); } }
+        }
+
+        public bool WaitForExit(int milliseconds)
+        {
+            return m_process.WaitForExit(milliseconds);
+        }
+
+        /// <summary>
+        /// Quits through Back, as the user does, and waits for the tuner to end.
+        /// </summary>
+        public void Quit()
+        {
+            Back();
+            if (!WaitForExit(5000))
+            {
+                throw new Exception("Back did not quit");
+            }
+        }
+
+        /// <summary>
+        /// The left button pressed at the first point, moved through the others and let go at the
+        /// last, a frame or more apart.
+        /// </summary>
+        public void Touch(params Point[] path)
+        {
+            StringBuilder command = new StringBuilder("xdotool mousemove " + path[0].X + " " + path[0].Y + " sleep 0.1 mousedown 1 sleep 0.1");
+            foreach (Point p in path.Skip(1))
+            {
+                command.Append(" mousemove " + p.X + " " + p.Y + " sleep 0.05");
+            }
+            Run(command + " sleep 0.05 mouseup 1");
+            Thread.Sleep(300);
+        }
+
+        public void Tap(int x, int y)
+        {
+            Touch(new Point(x, y));
+        }
+
+        public void Back()
+        {
+            Run("xdotool keydown Escape sleep 0.05 keyup Escape");
+            Thread.Sleep(300);
+        }
+
+        /// <summary>
+        /// The colours that the tuner shows now in its window, row by row.
+        /// </summary>
+        public Color[] Screen()
+        {
+            byte[] rgb = RunBytes("import -window " + Window + " -depth 8 rgb:-");
+            Color[] pixels = new Color[rgb.Length / 3];
+            for (int i = 0; i < pixels.Length; i++)
+            {
+                pixels[i] = new Color(rgb[3 * i], rgb[3 * i + 1], rgb[3 * i + 2]);
+            }
+            return pixels;
+        }
+
+        private static string StateFile(string home)
+        {
+            return Directory.GetFiles(home, "state.xml", SearchOption.AllDirectories).Single();
+        }
+
+        /// <summary>
+        /// The attribute of state.xml as the tuner last wrote it.
+        /// </summary>
+        public string Saved(string attribute)
+        {
+            return XElement.Load(StateFile(Home)).Attribute(attribute).Value;
+        }
+
+        /// <summary>
+        /// The application setting as the tuner last wrote it.
+        /// </summary>
+        public string Setting(string key)
+        {
+            string file = Directory.GetFiles(Home, "ApplicationSettings.txt", SearchOption.AllDirectories).Single();
+            return File.ReadAllLines(file).Select(line => line.Split('\t')).Single(words => words[0] == key)[2];
+        }
+
+        /// <summary>
+        /// Clicks, as a user would, the given buttons of the message boxes with this title, one
+        /// box after the other, each once it shows.
+        /// </summary>
+        public static Thread Answer(string title, params int[] buttons)
+        {
+            Thread thread = new Thread(() =>
+            {
+                foreach (int button in buttons)
+                {
+                    string[] window;
+                    while ((window = FindWindow(title)) == null)
+                    {
+                        Thread.Sleep(100);
+                    }
+                    Thread.Sleep(300);
+                    Click(window, button);
+                    while (FindWindow(title) != null)
+                    {
+                        Thread.Sleep(100);
+                    }
+                }
+            }) { IsBackground = true };
+            thread.Start();
+            return thread;
+        }
+
+        /// <summary>
+        /// The id, width, height, x and y of the top-level window with this title, or null.
+        /// </summary>
+        private static string[] FindWindow(string title)
+        {
+            foreach (string line in Run("xwininfo -root -children").Split('\n'))
+            {
+                if (line.Contains("\"" + title + "\":"))
+                {
+                    string[] words = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+                    return new[] { words[0] }.Concat(words[words.Length - 2].Split('x', '+')).ToArray();
+                }
+            }
+            return null;
+        }
+
+        /// <summary>
+        /// Finds the dialog's buttons in a picture of it: the lowest row that is not background is
+        /// the buttons' lower edge, and just above it each run of other pixels is one button.
+        /// </summary>
+        private static void Click(string[] window, int button)
+        {
+            int width = int.Parse(window[1]), height = int.Parse(window[2]);
+            byte[] gray = RunBytes("import -window " + window[0] + " -depth 8 gray:-");
+            byte background = gray[(height - 3) * width + 3];
+            int bottom = height - 1;
+            while (Array.FindIndex(gray, bottom * width, width, g => Math.Abs(g - background) > 8) < 0)
+            {
+                bottom--;
+            }
+            int row = (bottom - 2) * width, runs = 0;
+            for (int x = 1; x < width; x++)
+            {
+                if (Math.Abs(gray[row + x] - background) > 8 && Math.Abs(gray[row + x - 1] - background) <= 8 && runs++ == button)
+                {
+                    int end = x;
+                    while (Math.Abs(gray[row + end] - background) > 8)
+                    {
+                        end++;
+                    }
+                    Run("xdotool mousemove " + (int.Parse(window[3]) + (x + end) / 2) + " " + (int.Parse(window[4]) + bottom - 8) + " click 1");
+                    return;
+                }
+            }
+        }
+
+        private static string Run(string command)
+        {
+            return Encoding.UTF8.GetString(RunBytes(command));
+        }
+
+        /// <summary>
+        /// The command's output, through a file: a pipe would stay open in the message box, which
+        /// SDL forks from the tuner.
+        /// </summary>
+        private static byte[] RunBytes(string command)
+        {
+            string output = Path.GetTempFileName();
+            using (Process process = Process.Start("sh", new[] { "-c", command + " > " + output }))
+            {
+                process.WaitForExit();
+            }
+            byte[] bytes = File.ReadAllBytes(output);
+            File.Delete(output);
+            return bytes;
+        }
+    }
+
+    /// <summary>
+    /// Writes a sine of Frequency Hz (0 for silence) as raw S16_LE mono 44100 Hz into the FIFO that
+    /// the microphone stand-in reads, for as long as the tests run.
+    /// </summary>
+    static class Tone
+    {
+        public static volatile int Frequency = 335;
+        private static Thread s_writer;
+
+        public static void Start()
+        {
+            if (s_writer != null)
+            {
+                return;
+            }
+            string path = Environment.GetEnvironmentVariable("STROBETUNER_TONE") ?? "/tmp/strobetuner-tone";
+            if (!File.Exists(path))
+            {
+                Process.Start("mkfifo", new[] { path }).WaitForExit();
+            }
+            s_writer = new Thread(() => Write(path)) { IsBackground = true };
+            s_writer.Start();
+        }
+
+        private static void Write(string path)
+        {
+            byte[] chunk = new byte[2 * 441];
+            double phase = 0;
+            while (true)
+            {
+                try
+                {
+                    using (FileStream fifo = new FileStream(path, FileMode.Open, FileAccess.Write))
+                    {
+                        while (true)
+                        {
+                            for (int i = 0; i < chunk.Length; i += 2)
+                            {
+                                short sample = (short)(16000 * Math.Sin(phase));
+                                phase += 2 * Math.PI * Frequency / 44100.0;
+                                chunk[i] = (byte)sample;
+                                chunk[i + 1] = (byte)(sample >> 8);
+                            }
+                            fifo.Write(chunk, 0, chunk.Length);
+                        }
+                    }
+                }
+                catch (IOException)
+                {
+                    // the tuner closed the microphone: wait for the next one
+                }
+            }
+        }
+    }
+}
