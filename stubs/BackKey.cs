@@ -1,6 +1,7 @@
 /*
- * Stand-in for the phone's Back key: while Escape is held, the Back button of an SDL virtual game
- * controller is down, which MonoGame reads as GamePad Back, as the phone reports its Back key.
+ * Stand-in for the phone's Back key: a press of Escape holds the Back button of an SDL virtual game
+ * controller down for one frame, which MonoGame reads as GamePad Back, as the phone reports one
+ * press of its Back key.
  */
 using System;
 using System.Runtime.InteropServices;
@@ -24,6 +25,7 @@ namespace StrobeTuner.Stubs
         private static extern int SDL_JoystickSetVirtualButton(IntPtr joystick, int button, byte value);
 
         private IntPtr m_joystick;
+        private bool m_escapeDown;
 
         public BackKey(Game game)
             : base(game)
@@ -33,7 +35,9 @@ namespace StrobeTuner.Stubs
 
         public override void Update(GameTime gameTime)
         {
-            Press(Keyboard.GetState().IsKeyDown(Keys.Escape));
+            bool escapeDown = Keyboard.GetState().IsKeyDown(Keys.Escape);
+            Press(escapeDown && !m_escapeDown);
+            m_escapeDown = escapeDown;
             base.Update(gameTime);
         }
 

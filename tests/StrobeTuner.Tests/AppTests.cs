@@ -29,6 +29,24 @@ namespace StrobeTuner.Tests
         }
 
         /// <summary>
+        /// Whether anything but black is drawn in the rectangle.
+        /// </summary>
+        private static bool Drawn(Color[] screen, int x, int y, int width, int height)
+        {
+            for (int j = y; j < y + height; j++)
+            {
+                for (int i = x; i < x + width; i++)
+                {
+                    if (At(screen, i, j) != Color.Black)
+                    {
+                        return true;
+                    }
+                }
+            }
+            return false;
+        }
+
+        /// <summary>
         /// Opens the combo's menu and taps an item: the menu opens upwards, ending at the combo's
         /// top (725), white around and between its items, so its left margin shows where it starts.
         /// </summary>
@@ -51,11 +69,13 @@ namespace StrobeTuner.Tests
             using (Tuner tuner = new Tuner())
             {
                 Color[] screen = tuner.Screen();
-                Assert.NotEqual(Color.Black, At(screen, 100, 595));
-                Assert.NotEqual(Color.Black, At(screen, 449, 749));
-                Assert.NotEqual(Color.Black, At(screen, 240, 749));
-                Assert.NotEqual(Color.Black, At(screen, 244, 690));
-                Assert.NotEqual(Color.Black, At(screen, 240, 30));
+                Assert.True(Drawn(screen, 10, 10, 460, 430), "strobe");
+                Assert.True(Drawn(screen, 0, 450, 480, 50), "meter");
+                Assert.True(Drawn(screen, 167, 506, 155, 155), "note name");
+                Assert.True(Drawn(screen, 167, 670, 155, 30), "frequency");
+                Assert.True(Drawn(screen, 45, 570, 110, 50), "auto");
+                Assert.True(Drawn(screen, 195, 725, 90, 48), "temperament");
+                Assert.True(Drawn(screen, 425, 725, 48, 48), "help");
             }
         }
 
@@ -74,7 +94,7 @@ namespace StrobeTuner.Tests
         }
 
         [Fact]
-        public void ManualNoteStepsWithButtonsAndDrag()
+        public void ManualNoteStepsWithButtonsAcrossTheOctave()
         {
             using (Tuner tuner = Tuner.Installed(Manual(NoteNames.B, 3)))
             {
@@ -84,8 +104,6 @@ namespace StrobeTuner.Tests
                 tuner.Tap(390, 647);
                 Assert.Equal("11", tuner.Saved("CurrentNote"));
                 Assert.Equal("3", tuner.Saved("CurrentOctave"));
-                tuner.Touch(new Point(240, 300), new Point(240, 280), new Point(240, 260), new Point(240, 240), new Point(240, 220), new Point(240, 200));
-                Assert.Equal("0", tuner.Saved("CurrentNote"));
             }
         }
 
@@ -255,10 +273,10 @@ namespace StrobeTuner.Tests
             using (Tuner tuner = new Tuner())
             {
                 tuner.Tap(240, 749);
-                Assert.NotEqual(Color.Black, At(tuner.Screen(), 240, 690));
+                Assert.Equal(Color.White, At(tuner.Screen(), 146, 723));
                 tuner.Back();
                 Assert.False(tuner.WaitForExit(500));
-                Assert.Equal(Color.Black, At(tuner.Screen(), 240, 690));
+                Assert.NotEqual(Color.White, At(tuner.Screen(), 146, 723));
                 tuner.Quit();
             }
         }

@@ -161,6 +161,7 @@ namespace StrobeTuner.Tests
             combo.SelectionChanged += (control, p) => changes++;
             m_manager.HandleGesture(Tap(245, 620), At(0));
             Assert.True(combo.ComboMenu.Visible);
+            combo.ComboMenu.Update(At(1000));
             m_manager.HandleGesture(Tap(245, 620), At(0));
             Assert.False(combo.ComboMenu.Visible);
 

@@ -9,6 +9,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
 using System.Xml.Linq;
@@ -43,9 +44,11 @@ namespace StrobeTuner.Tests
             {
                 Thread.Sleep(100);
             }
-            Window = window[0];
-            Run("xdotool windowmove " + Window + " 0 0 windowfocus " + Window);
+            // and may make it anew once more as it starts
             Thread.Sleep(1500);
+            Window = FindWindow("StrobeTuner")[0];
+            Run("xdotool windowmove " + Window + " 0 0 windowfocus " + Window);
+            Thread.Sleep(500);
         }
 
         /// <summary>
@@ -70,7 +73,7 @@ namespace StrobeTuner.Tests
             {
                 m_process.Kill();
             }
-            m_process.WaitForExit();
+            m_process.WaitForExit(5000);
             if (Home != null)
             {
                 Directory.Delete(Home, true);
@@ -126,17 +129,29 @@ namespace StrobeTuner.Tests
         }
 
         /// <summary>
-        /// The colours that the tuner shows now in its window, row by row.
+        /// The colours that the window shows now, row by row, from xwd's dump of it: a header
+        /// whose size, colour count, bits per pixel and line length are big-endian words, the
+        /// colour map, then the pixels, blue, green and red first on this server.
         /// </summary>
-        public Color[] Screen()
+        public static Color[] Screen(string window, out int width)
         {
-            byte[] rgb = RunBytes("import -window " + Window + " -depth 8 rgb:-");
-            Color[] pixels = new Color[rgb.Length / 3];
+            byte[] dump = RunBytes("xwd -silent -id " + window);
+            Func<int, int> word = offset => (dump[offset] << 24) | (dump[offset + 1] << 16) | (dump[offset + 2] << 8) | dump[offset + 3];
+            width = word(16);
+            int bytesPerPixel = word(44) / 8, bytesPerLine = word(48);
+            int start = word(0) + 12 * word(76);
+            Color[] pixels = new Color[width * word(20)];
             for (int i = 0; i < pixels.Length; i++)
             {
-                pixels[i] = new Color(rgb[3 * i], rgb[3 * i + 1], rgb[3 * i + 2]);
+                int p = start + (i / width) * bytesPerLine + (i % width) * bytesPerPixel;
+                pixels[i] = new Color(dump[p + 2], dump[p + 1], dump[p]);
             }
             return pixels;
+        }
+
+        public Color[] Screen()
+        {
+            return Screen(Window, out int width);
         }
 
         private static string StateFile(string home)
@@ -210,21 +225,20 @@ namespace StrobeTuner.Tests
         /// </summary>
         private static void Click(string[] window, int button)
         {
-            int width = int.Parse(window[1]), height = int.Parse(window[2]);
-            byte[] gray = RunBytes("import -window " + window[0] + " -depth 8 gray:-");
-            byte background = gray[(height - 3) * width + 3];
-            int bottom = height - 1;
-            while (Array.FindIndex(gray, bottom * width, width, g => Math.Abs(g - background) > 8) < 0)
+            Color[] dialog = Screen(window[0], out int width);
+            Func<int, bool> background = i => Math.Abs(dialog[i].R - dialog[dialog.Length - 3 * width + 3].R) <= 8;
+            int bottom = dialog.Length / width - 1;
+            while (Enumerable.Range(bottom * width, width).All(background))
             {
                 bottom--;
             }
             int row = (bottom - 2) * width, runs = 0;
             for (int x = 1; x < width; x++)
             {
-                if (Math.Abs(gray[row + x] - background) > 8 && Math.Abs(gray[row + x - 1] - background) <= 8 && runs++ == button)
+                if (!background(row + x) && background(row + x - 1) && runs++ == button)
                 {
                     int end = x;
-                    while (Math.Abs(gray[row + end] - background) > 8)
+                    while (!background(row + end))
                     {
                         end++;
                     }
@@ -239,17 +253,18 @@ namespace StrobeTuner.Tests
             return Encoding.UTF8.GetString(RunBytes(command));
         }
 
+        [DllImport("libc", EntryPoint = "system")]
+        private static extern int System(string command);
+
         /// <summary>
         /// The command's output, through a file: a pipe would stay open in the message box, which
-        /// SDL forks from the tuner.
+        /// SDL forks from the tuner. libc's system waits for the command itself, as Process, which
+        /// waits for SIGCHLD, at times does not see the end of such a short command.
         /// </summary>
         private static byte[] RunBytes(string command)
         {
             string output = Path.GetTempFileName();
-            using (Process process = Process.Start("sh", new[] { "-c", command + " > " + output }))
-            {
-                process.WaitForExit();
-            }
+            System(command + " > " + output);
             byte[] bytes = File.ReadAllBytes(output);
             File.Delete(output);
             return bytes;
