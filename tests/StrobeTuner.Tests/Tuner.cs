@@ -104,16 +104,17 @@ namespace StrobeTuner.Tests
 
         /// <summary>
         /// The left button pressed at the first point, moved through the others and let go at the
-        /// last, a frame or more apart.
+        /// last, a few frames apart: the game reads the mouse once a frame, and its software
+        /// rendering makes frames slow.
         /// </summary>
         public void Touch(params Point[] path)
         {
-            StringBuilder command = new StringBuilder("xdotool mousemove " + path[0].X + " " + path[0].Y + " sleep 0.1 mousedown 1 sleep 0.1");
+            StringBuilder command = new StringBuilder("xdotool mousemove " + path[0].X + " " + path[0].Y + " sleep 0.2 mousedown 1 sleep 0.2");
             foreach (Point p in path.Skip(1))
             {
-                command.Append(" mousemove " + p.X + " " + p.Y + " sleep 0.05");
+                command.Append(" mousemove " + p.X + " " + p.Y + " sleep 0.15");
             }
-            Run(command + " sleep 0.05 mouseup 1");
+            Run(command + " mouseup 1");
             Thread.Sleep(300);
         }
 
@@ -124,7 +125,7 @@ namespace StrobeTuner.Tests
 
         public void Back()
         {
-            Run("xdotool keydown Escape sleep 0.05 keyup Escape");
+            Run("xdotool keydown Escape sleep 0.3 keyup Escape");
             Thread.Sleep(300);
         }
 
