@@ -125,7 +125,8 @@ namespace StrobeTuner.Tests
 
         public void Back()
         {
-            Run("xdotool keydown Escape sleep 0.3 keyup Escape");
+            // with no window manager the keys go to the window under the pointer
+            Run("xdotool mousemove 475 5 windowfocus " + Window + " keydown Escape sleep 0.3 keyup Escape");
             Thread.Sleep(300);
         }
 
