@@ -23,7 +23,13 @@ namespace StrobeTuner.Tests
         private Process m_process;
         private StringBuilder m_output = new StringBuilder();
         public string Home { get; set; }
-        public string Window { get; private set; }
+        /// <summary>
+        /// The tuner's window as it is now: SDL may make it anew.
+        /// </summary>
+        public string Window
+        {
+            get { return FindWindow("StrobeTuner")[0]; }
+        }
 
         /// <summary>
         /// Launches the tuner with what the launches before it in this HOME kept, a new install
@@ -39,15 +45,20 @@ namespace StrobeTuner.Tests
             m_process.OutputDataReceived += (sender, e) => { lock (m_output) { m_output.AppendLine(e.Data); } };
             m_process.BeginOutputReadLine();
             string[] window;
+            Stopwatch started = Stopwatch.StartNew();
             // the window opens at another size before the game sets its back buffer
             while ((window = FindWindow("StrobeTuner")) == null || window[1] != "480" || window[2] != "800")
             {
+                if (started.Elapsed > TimeSpan.FromSeconds(30))
+                {
+                    throw new TimeoutException("the tuner's window did not open");
+                }
                 Thread.Sleep(100);
             }
             // and may make it anew once more as it starts
             Thread.Sleep(1500);
-            Window = FindWindow("StrobeTuner")[0];
-            Run("xdotool windowmove " + Window + " 0 0 windowfocus " + Window);
+            string id = Window;
+            Run("xdotool windowmove " + id + " 0 0 windowfocus " + id);
             Thread.Sleep(500);
         }
 
