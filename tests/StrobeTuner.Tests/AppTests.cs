@@ -3,6 +3,7 @@
  * touch-screen and Back-key stand-ins, then the rules they rest on.
  */
 using System;
+using System.Linq;
 using System.Threading;
 using Microsoft.Xna.Framework;
 using Xunit;
@@ -94,7 +95,7 @@ namespace StrobeTuner.Tests
         }
 
         [Fact]
-        public void ManualNoteStepsWithButtonsAcrossTheOctave()
+        public void ManualNoteStepsWithButtonsAndDrag()
         {
             using (Tuner tuner = Tuner.Installed(Manual(NoteNames.B, 3)))
             {
@@ -104,6 +105,8 @@ namespace StrobeTuner.Tests
                 tuner.Tap(390, 647);
                 Assert.Equal("11", tuner.Saved("CurrentNote"));
                 Assert.Equal("3", tuner.Saved("CurrentOctave"));
+                tuner.Touch(Enumerable.Range(0, 10).Select(i => new Point(240, 400 - 12 * i)).ToArray());
+                Assert.Equal("0", tuner.Saved("CurrentNote"));
             }
         }
 
@@ -128,9 +131,9 @@ namespace StrobeTuner.Tests
             {
                 tuner.Tap(95, 530);
                 Assert.Equal("5", tuner.Saved("CurrentOctave"));
-                tuner.Touch(new Point(240, 200), new Point(240, 240));
+                tuner.Flick(240, 200, 40);
                 Assert.Equal("4", tuner.Saved("CurrentOctave"));
-                tuner.Touch(new Point(240, 240), new Point(240, 200));
+                tuner.Flick(240, 240, -40);
                 Assert.Equal("5", tuner.Saved("CurrentOctave"));
                 tuner.Tap(95, 660);
                 Assert.Equal("4", tuner.Saved("CurrentOctave"));

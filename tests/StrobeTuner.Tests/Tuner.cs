@@ -116,16 +116,26 @@ namespace StrobeTuner.Tests
         /// <summary>
         /// The left button pressed at the first point, moved through the others and let go at the
         /// last, a few frames apart: the game reads the mouse once a frame, and its software
-        /// rendering makes frames slow.
+        /// rendering makes frames slow. While the button is down the tuner holds the pointer, which
+        /// then moves only by relative steps.
         /// </summary>
         public void Touch(params Point[] path)
         {
             StringBuilder command = new StringBuilder("xdotool mousemove " + path[0].X + " " + path[0].Y + " sleep 0.2 mousedown 1 sleep 0.2");
-            foreach (Point p in path.Skip(1))
+            for (int i = 1; i < path.Length; i++)
             {
-                command.Append(" mousemove " + p.X + " " + p.Y + " sleep 0.15");
+                command.Append(" mousemove_relative -- " + (path[i].X - path[i - 1].X) + " " + (path[i].Y - path[i - 1].Y) + " sleep 0.15");
             }
             Run(command + " mouseup 1");
+            Thread.Sleep(300);
+        }
+
+        /// <summary>
+        /// A quick vertical stroke, let go in the frame it moves in.
+        /// </summary>
+        public void Flick(int x, int y, int dy)
+        {
+            Run("xdotool mousemove " + x + " " + y + " sleep 0.2 mousedown 1 sleep 0.2 mousemove_relative -- 0 " + dy + " mouseup 1");
             Thread.Sleep(300);
         }
 
