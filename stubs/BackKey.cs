@@ -44,7 +44,7 @@ namespace StrobeTuner.Stubs
         /// <summary>
         /// Holds the Back key down or lets it go.
         /// </summary>
-        public void Press(bool down)
+        private void Press(bool down)
         {
             SDL_JoystickSetVirtualButton(m_joystick, SdlControllerButtonBack, (byte)(down ? 1 : 0));
         }

@@ -39,7 +39,7 @@ namespace StrobeTuner.Stubs
         /// <summary>
         /// Hands one event of the finger to TouchPanel, as the phone's touch screen would.
         /// </summary>
-        public static void Touch(TouchLocationState state, Vector2 position)
+        private static void Touch(TouchLocationState state, Vector2 position)
         {
             s_addEvent.Invoke(null, new object[] { 1, state, position, true });
         }
