@@ -24,6 +24,9 @@ namespace StrobeTuner.Stubs
         [DllImport("libSDL2-2.0.so.0")]
         private static extern int SDL_JoystickSetVirtualButton(IntPtr joystick, int button, byte value);
 
+        [DllImport("libSDL2-2.0.so.0")]
+        private static extern void SDL_JoystickUpdate();
+
         private IntPtr m_joystick;
         private bool m_escapeDown;
 
@@ -42,11 +45,13 @@ namespace StrobeTuner.Stubs
         }
 
         /// <summary>
-        /// Holds the Back key down or lets it go.
+        /// Holds the Back key down or lets it go, at once: a slow frame runs several updates
+        /// before SDL next reads its controllers, and the press would be let go unseen.
         /// </summary>
         private void Press(bool down)
         {
             SDL_JoystickSetVirtualButton(m_joystick, SdlControllerButtonBack, (byte)(down ? 1 : 0));
+            SDL_JoystickUpdate();
         }
     }
 }

@@ -127,7 +127,7 @@ namespace StrobeTuner.Tests
                 command.Append(" mousemove_relative -- " + (path[i].X - path[i - 1].X) + " " + (path[i].Y - path[i - 1].Y) + " sleep 0.15");
             }
             Run(command + " mouseup 1");
-            Thread.Sleep(300);
+            Thread.Sleep(600);
         }
 
         /// <summary>
@@ -136,7 +136,7 @@ namespace StrobeTuner.Tests
         public void Flick(int x, int y, int dy)
         {
             Run("xdotool mousemove " + x + " " + y + " sleep 0.2 mousedown 1 sleep 0.2 mousemove_relative -- 0 " + dy + " mouseup 1");
-            Thread.Sleep(300);
+            Thread.Sleep(600);
         }
 
         public void Tap(int x, int y)
@@ -148,7 +148,7 @@ namespace StrobeTuner.Tests
         {
             // with no window manager the keys go to the window under the pointer
             Run("xdotool mousemove 475 5 windowfocus " + Window + " keydown Escape sleep 0.3 keyup Escape");
-            Thread.Sleep(300);
+            Thread.Sleep(600);
         }
 
         /// <summary>
