@@ -14,8 +14,8 @@ namespace StrobeTuner.Tests
     public class AnalyzerTests
     {
         /// <summary>
-        /// Hands out 100 ms frames of 16-bit PCM: a sine of the given frequencies, the first the
-        /// loudest.
+        /// Hands out 100 ms frames of 16-bit PCM at the program's microphone rate: a sine of the
+        /// given frequencies, the first the loudest.
         /// </summary>
         class ToneCapturer : AudioCapturer
         {
@@ -25,6 +25,7 @@ namespace StrobeTuner.Tests
             public ToneCapturer(params double[] frequencies)
             {
                 m_frequencies = frequencies;
+                m_samplesPerSecond = Stubs.PhoneMicrophone.SampleRate;
                 SampleSize = 16;
                 RawDataReady = true;
             }
@@ -58,11 +59,16 @@ namespace StrobeTuner.Tests
         }
 
         /// <summary>
-        /// One pass of StrobeTunerApp.Update's auto tuning: the nearest note becomes the wheel.
+        /// StrobeTunerApp.Update's auto tuning: frames go to the analyzer until its window is full,
+        /// then the nearest note becomes the wheel.
         /// </summary>
         private static double Tune(AudioAnalyzer analyzer, AudioCapturer capturer, bool equal, NoteNames root, out NoteNames note, out int octave)
         {
-            analyzer.ProcessUnalignedWaveformData(capturer);
+            do
+            {
+                analyzer.ProcessUnalignedWaveformData(capturer);
+            }
+            while (analyzer.SpectroData == null);
             KeyValuePair<double, double> actual = analyzer.GuessFrequency(analyzer.WheelFrequency);
             analyzer.WheelFrequency = FindNearestNoteFrequency(actual.Key, out note, out octave, equal, root);
             return analyzer.GetOutOfTuneAmount(analyzer.WheelFrequency);
@@ -106,8 +112,11 @@ namespace StrobeTuner.Tests
             ToneCapturer capturer = new ToneCapturer(82.41);
             AudioAnalyzer analyzer = NewAnalyzer(capturer);
             analyzer.WheelFrequency = 82.41;
-            analyzer.ProcessUnalignedWaveformData(capturer);
-            Assert.Null(analyzer.SpectroData);
+            for (int frame = 0; frame < 5; frame++)
+            {
+                analyzer.ProcessUnalignedWaveformData(capturer);
+                Assert.Null(analyzer.SpectroData);
+            }
             analyzer.ProcessUnalignedWaveformData(capturer);
             Assert.Equal(8192, analyzer.SpectroData.Length);
             Assert.Equal(82.41, analyzer.GuessFrequency(82.41).Key, 0);

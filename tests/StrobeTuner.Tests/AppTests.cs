@@ -81,16 +81,19 @@ namespace StrobeTuner.Tests
         }
 
         [Fact]
-        public void AutoTuningReadsE4ALittleSharp()
+        public void AutoTuningReadsC4ALittleSharpSteadily()
         {
             using (Tuner tuner = new Tuner())
             {
                 Color[] screen = tuner.Screen();
-                Assert.NotEqual(Color.Black, At(screen, 270, 470));
-                Assert.Equal(Color.Black, At(screen, 210, 470));
-                tuner.Tap(240, 220);
-                Assert.Equal(((int)NoteNames.E).ToString(), tuner.Saved("CurrentNote"));
-                Assert.Equal("4", tuner.Saved("CurrentOctave"));
+                Assert.NotEqual(Color.Black, At(screen, 263, 470));
+                Assert.Equal(Color.Black, At(screen, 240, 470));
+                for (int i = 0; i < 5; i++)
+                {
+                    tuner.Tap(240, 220);
+                    Assert.Equal(((int)NoteNames.C).ToString(), tuner.Saved("CurrentNote"));
+                    Assert.Equal("4", tuner.Saved("CurrentOctave"));
+                }
             }
         }
 
@@ -207,7 +210,7 @@ namespace StrobeTuner.Tests
             }
             finally
             {
-                Tone.Frequency = 335;
+                Tone.Frequency = 264;
             }
         }
 
@@ -262,7 +265,7 @@ namespace StrobeTuner.Tests
                 Assert.Equal("False", tuner.Saved("Auto"));
                 Assert.Equal("False", tuner.Saved("Equal"));
                 Assert.Equal(((int)NoteNames.D).ToString(), tuner.Saved("RootKey"));
-                Assert.Equal(((int)NoteNames.F).ToString(), tuner.Saved("CurrentNote"));
+                Assert.Equal(((int)NoteNames.Cs).ToString(), tuner.Saved("CurrentNote"));
                 Assert.Equal("3", tuner.Saved("CurrentOctave"));
                 Assert.Equal("1", tuner.Saved("LaunchCount"));
                 Assert.Equal(StrobeTunerApp.ViewModes.LedStack.ToString(), tuner.Setting("ViewMode"));

@@ -295,12 +295,12 @@ namespace StrobeTuner.Tests
     }
 
     /// <summary>
-    /// Writes a sine of Frequency Hz (0 for silence) as raw S16_LE mono 44100 Hz into the FIFO that
+    /// Writes a sine of Frequency Hz (0 for silence) as raw S16_LE mono 16000 Hz into the FIFO that
     /// the microphone stand-in reads, for as long as the tests run.
     /// </summary>
     static class Tone
     {
-        public static volatile int Frequency = 335;
+        public static volatile int Frequency = 264;
         private static Thread s_writer;
 
         public static void Start()
@@ -320,7 +320,7 @@ namespace StrobeTuner.Tests
 
         private static void Write(string path)
         {
-            byte[] chunk = new byte[2 * 441];
+            byte[] chunk = new byte[2 * Stubs.PhoneMicrophone.SampleRate / 100];
             double phase = 0;
             while (true)
             {
@@ -333,7 +333,7 @@ namespace StrobeTuner.Tests
                             for (int i = 0; i < chunk.Length; i += 2)
                             {
                                 short sample = (short)(16000 * Math.Sin(phase));
-                                phase += 2 * Math.PI * Frequency / 44100.0;
+                                phase += 2 * Math.PI * Frequency / Stubs.PhoneMicrophone.SampleRate;
                                 chunk[i] = (byte)sample;
                                 chunk[i + 1] = (byte)(sample >> 8);
                             }

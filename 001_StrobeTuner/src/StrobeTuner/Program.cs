@@ -1,6 +1,6 @@
 /*
- * Starts the tuner: the game, with the desktop's stand-ins for the phone's touch screen and Back
- * key.
+ * Starts the tuner: the game, with the desktop's stand-ins for the phone's microphone, touch screen
+ * and Back key.
  */
 namespace StrobeTuner
 {
@@ -10,6 +10,7 @@ namespace StrobeTuner
         {
             using (StrobeTunerApp game = new StrobeTunerApp())
             {
+                game.Components.Add(new Stubs.PhoneMicrophone(game));
                 game.Components.Add(new Stubs.TouchScreen(game));
                 game.Components.Add(new Stubs.BackKey(game));
                 game.Run();
