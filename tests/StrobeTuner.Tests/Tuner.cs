@@ -187,7 +187,7 @@ namespace StrobeTuner.Tests
         /// </summary>
         public string Saved(string attribute)
         {
-            return XElement.Load(StateFile(Home)).Attribute(attribute).Value;
+            return WhenWritten(() => XElement.Load(StateFile(Home)).Attribute(attribute).Value);
         }
 
         /// <summary>
@@ -196,7 +196,26 @@ namespace StrobeTuner.Tests
         public string Setting(string key)
         {
             string file = Directory.GetFiles(Home, "ApplicationSettings.txt", SearchOption.AllDirectories).Single();
-            return File.ReadAllLines(file).Select(line => line.Split('\t')).Single(words => words[0] == key)[2];
+            return WhenWritten(() => File.ReadAllLines(file)).Select(line => line.Split('\t')).Single(words => words[0] == key)[2];
+        }
+
+        /// <summary>
+        /// Reads a file of the tuner's once it is not writing it: it holds the file locked while it
+        /// writes.
+        /// </summary>
+        private static T WhenWritten<T>(Func<T> read)
+        {
+            for (int attempt = 1; ; attempt++)
+            {
+                try
+                {
+                    return read();
+                }
+                catch (IOException) when (attempt < 20)
+                {
+                    Thread.Sleep(50);
+                }
+            }
         }
 
         /// <summary>
