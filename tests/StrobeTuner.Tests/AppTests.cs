@@ -196,6 +196,7 @@ namespace StrobeTuner.Tests
         [Fact]
         public void LedModesDrawInSilence()
         {
+            int frequency = Tone.Frequency;
             Tone.Frequency = 0;
             try
             {
@@ -210,7 +211,7 @@ namespace StrobeTuner.Tests
             }
             finally
             {
-                Tone.Frequency = 264;
+                Tone.Frequency = frequency;
             }
         }
 
