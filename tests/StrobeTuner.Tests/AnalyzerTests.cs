@@ -6,6 +6,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading;
 using Xunit;
 using static StrobeTuner.AudioAnalyzer;
 
@@ -51,6 +52,23 @@ namespace StrobeTuner.Tests
             public override void Stop() { }
             public override void Start() { }
             public override void UpdateBuffers() { }
+        }
+
+        /// <summary>
+        /// Holds its frame inside the analyzer's lock until it is let go.
+        /// </summary>
+        class HeldCapturer : ToneCapturer
+        {
+            public ManualResetEventSlim Entered = new ManualResetEventSlim(), Release = new ManualResetEventSlim();
+
+            public HeldCapturer() : base(440) { }
+
+            public override List<byte[]> GetRawWaveformData()
+            {
+                Entered.Set();
+                Release.Wait();
+                return base.GetRawWaveformData();
+            }
         }
 
         private static AudioAnalyzer NewAnalyzer(AudioCapturer capturer)
@@ -120,6 +138,37 @@ namespace StrobeTuner.Tests
             analyzer.ProcessUnalignedWaveformData(capturer);
             Assert.Equal(8192, analyzer.SpectroData.Length);
             Assert.Equal(82.41, analyzer.GuessFrequency(82.41).Key, 0);
+        }
+
+        [Fact]
+        public void GuessFrequencyWaitsForAFrameOnAnotherThreadThatStartsANewWindow()
+        {
+            HeldCapturer capturer = new HeldCapturer();
+            capturer.Release.Set();
+            AudioAnalyzer analyzer = NewAnalyzer(capturer);
+            Tune(analyzer, capturer, true, NoteNames.C, out NoteNames note, out int octave);
+            capturer.Release.Reset();
+            capturer.Entered.Reset();
+            Thread frame = new Thread(() => analyzer.ProcessUnalignedWaveformData(capturer));
+            frame.Start();
+            capturer.Entered.Wait();
+            KeyValuePair<double, double> guess = new KeyValuePair<double, double>(-1, -1);
+            Exception error = null;
+            Thread ui = new Thread(() =>
+            {
+                try { guess = analyzer.GuessFrequency(440); } catch (Exception e) { error = e; }
+            });
+            ui.Start();
+            while ((ui.ThreadState & ThreadState.WaitSleepJoin) == 0)
+            {
+                Thread.Sleep(10);
+            }
+            capturer.Release.Set();
+            frame.Join();
+            ui.Join();
+            Assert.Null(error);
+            Assert.Null(analyzer.SpectroData);
+            Assert.Equal(0, guess.Key);
         }
 
         [Fact]

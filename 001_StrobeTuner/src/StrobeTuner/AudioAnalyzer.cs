@@ -278,14 +278,14 @@ namespace StrobeTuner
         public KeyValuePair<double, double> GuessFrequency(double hintFreq)
         {
             double guessedFrequency = 0;
-            // When there is no spectrum, m_topFrequencies keeps its previous contents.
-            if (m_spectr == null || m_spectr.Length == 0)
-            {
-                return new KeyValuePair<double, double>(0, 0);
-            }
-
             lock (internalDataLock)
             {
+                // When there is no spectrum, m_topFrequencies keeps its previous contents. Checked
+                // under the lock, as a frame processed meanwhile can set the spectrum to null.
+                if (m_spectr == null || m_spectr.Length == 0)
+                {
+                    return new KeyValuePair<double, double>(0, 0);
+                }
                 m_topFrequencies = GuessFrequencyFft(m_spectr, m_maxUsefulFreq,m_minUsefulFreq, m_samplesPerSecond, 20);
             }
             if (m_topFrequencies.Count == 0)
