@@ -240,4 +240,30 @@ namespace StrobeTuner.Tests
             Assert.Equal(brightest, Array.IndexOf(analyzer.StrobeData[1], analyzer.StrobeData[1].Max()));
         }
     }
+
+    /// <summary>
+    /// The microphone capturer on the microphone stand-in, in the tuner's collection as both read
+    /// the tone.
+    /// </summary>
+    [Collection("Tuner")]
+    public class CapturerTests
+    {
+        [Fact]
+        public void StartingAgainKeepsCapturing()
+        {
+            Tone.Start();
+            using (XnaMicrophoneAudioCapturer capturer = new XnaMicrophoneAudioCapturer())
+            {
+                capturer.Start();
+                capturer.Start();
+                for (int wait = 0; wait < 40 && !capturer.RawDataReady; wait++)
+                {
+                    Thread.Sleep(50);
+                    capturer.UpdateBuffers();
+                }
+                Assert.True(capturer.Capturing);
+                Assert.NotEmpty(capturer.GetRawWaveformData());
+            }
+        }
+    }
 }

@@ -8,6 +8,7 @@
  */
 using System;
 using System.Collections.Generic;
+using System.Runtime.CompilerServices;
 using System.Threading;
 using Microsoft.Xna.Framework.Audio;
 
@@ -89,8 +90,8 @@ namespace StrobeTuner
                 Stop();
             }
 
-            // InitAudio does nothing while a microphone is already held, so repeated Start calls
-            // keep the microphone chosen first.
+            // InitAudio only sets Capturing again while a microphone is already held, so repeated
+            // Start calls keep the microphone chosen first.
             InitAudio();
             StartMicrophone();
         }
@@ -115,6 +116,7 @@ namespace StrobeTuner
         {
             if (activeMicrophone != null)
             {
+                Capturing = true;
                 return;
             }
 
@@ -140,11 +142,14 @@ namespace StrobeTuner
             }
             catch (NoMicrophoneConnectedException)
             {
-                activeMicrophone.BufferReady -= BufferReady;
+                if (activeMicrophone != null)
+                {
+                    activeMicrophone.BufferReady -= BufferReady;
+                }
                 activeMicrophone = null;
             }
 
-            Capturing = true;
+            Capturing = activeMicrophone != null;
         }
 
         /// <summary>
@@ -187,14 +192,15 @@ namespace StrobeTuner
         }
 
         /// <summary>
-        /// Runs the BufferReady handler directly on the caller's thread. It takes the same lock, so
-        /// it can overlap with the event.
+        /// Runs the BufferReady handler directly on the caller's thread. The handler runs for one
+        /// caller at a time, so it cannot overlap with the event.
         /// </summary>
         public override void UpdateBuffers()
         {
             BufferReady(null, null);
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         private void BufferReady(object sender, EventArgs e)
         {
             if (!Capturing || activeMicrophone == null) return;
