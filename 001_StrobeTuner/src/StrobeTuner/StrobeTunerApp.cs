@@ -546,7 +546,11 @@ namespace StrobeTuner
             frequency *= Math.Pow(2, octave);
             if (frequency < 10000 && frequency > 0.1)
             {
-                m_audioAnalyzer.WheelFrequency = frequency;
+                // without a microphone there is no analyzer: the note is still kept
+                if (m_audioAnalyzer != null)
+                {
+                    m_audioAnalyzer.WheelFrequency = frequency;
+                }
                 noteName = newNoteName;
             }
         }
@@ -1186,19 +1190,23 @@ namespace StrobeTuner
                 if (m_sizesInited)
                 {
 
-                    m_renderer.RenderAll(
-                        m_audioAnalyzer,
-                        GraphicsDevice,
-                        noteName,
-                        m_audioAnalyzer.WheelFrequency,
-                        outOfTuneAmount,
-                        spriteBatch,
-                        currentOctave,
-                        m_rectStrobe,
-                        m_rectTunerDisplay,
-                        m_rectNoteName,
-                        m_rectFrequency
-                        );
+                    // without a microphone there is no analyzer: the controls are drawn alone
+                    if (m_audioAnalyzer != null)
+                    {
+                        m_renderer.RenderAll(
+                            m_audioAnalyzer,
+                            GraphicsDevice,
+                            noteName,
+                            m_audioAnalyzer.WheelFrequency,
+                            outOfTuneAmount,
+                            spriteBatch,
+                            currentOctave,
+                            m_rectStrobe,
+                            m_rectTunerDisplay,
+                            m_rectNoteName,
+                            m_rectFrequency
+                            );
+                    }
 
                     base.Draw(gameTime);
                 }
