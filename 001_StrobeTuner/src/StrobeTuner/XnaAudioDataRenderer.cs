@@ -105,6 +105,7 @@ namespace StrobeTuner
                 {
                     colors[(tex + 1) * numPoints + i] = Color.Black;
                 }
+                textureStrobe.Dispose();
                 textureStrobe = new Texture2D(g, numPoints, adp.StrobeData.Count + 2);
                 textureStrobe.SetData<Color>(colors);
             }
@@ -115,7 +116,8 @@ namespace StrobeTuner
                 double maxLumLed = adp.StrobeData[0].Max();
                 for (int i = 0; i < numPointsLed; i++)
                 {
-                    double strobeValue = adp.StrobeData[0][i] / maxLumLed;
+                    // no data, zero lum, as in the classic modes
+                    double strobeValue = maxLumLed > 0 ? adp.StrobeData[0][i] / maxLumLed : 0;
                     m_strobeTints[i] = StrobeGradientLed.GetColor(strobeValue);
                 }
                 if (ViewMode == StrobeTunerApp.ViewModes.LedCircleWithData &&
@@ -146,7 +148,7 @@ namespace StrobeTuner
                 for (int i = 0; i < m_topFrequencies.Count; i++)
                 {
                     var pair = m_topFrequencies[i];
-                    double power = (pair.Value - m_topFrequenciesMinPower) / powerRange;
+                    double power = powerRange > 0 ? (pair.Value - m_topFrequenciesMinPower) / powerRange : 1;
                     spriteBatch.DrawString(tinyFont, m_topFrequencies[i].Key.ToString("0.0"),
                         new Vector2(x, y + i * lineHeight), Color.White);
                     spriteBatch.Draw(textureHorizontalBar, new Rectangle(
@@ -282,6 +284,7 @@ namespace StrobeTuner
                     cols[textureSpectro.Width * textureSpectro.Height - textureSpectro.Width + i] = col;
                 }
             }
+            textureSpectro.Dispose();
             textureSpectro = new Texture2D(g, textureSpectro.Width, textureSpectro.Height);
             textureSpectro.SetData<Color>(cols);
         }
@@ -421,6 +424,7 @@ namespace StrobeTuner
                 int packSize = 1;
                 if (data.Length > 2048) packSize = 2;
                 if (data.Length > 4096) packSize = 4;
+                amt = Math.Min(amt, (data.Length - 1) / packSize);
                 for (int i = 0; i < amt; i++)
                 {
                     // Effective average of data for 2 or 4 contiguous frames
