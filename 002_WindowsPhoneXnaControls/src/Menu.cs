@@ -162,7 +162,9 @@ namespace WindowsPhoneXnaControls
 					menuItem.Height = maxItemHeight;
 				}
 
-				this.Height -= 1;
+				this.Width -= (m_menuItems.Count > 0) ? MarginItem : 0;
+				this.Width += MarginEdge;
+				this.Height -= MarginEdge;
 			}
 			else
 			{
