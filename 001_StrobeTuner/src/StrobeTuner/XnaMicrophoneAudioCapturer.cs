@@ -142,11 +142,7 @@ namespace StrobeTuner
             }
             catch (NoMicrophoneConnectedException)
             {
-                if (activeMicrophone != null)
-                {
-                    activeMicrophone.BufferReady -= BufferReady;
-                }
-                activeMicrophone = null;
+                HandleMicrophoneDisconnected();
             }
 
             Capturing = activeMicrophone != null;
