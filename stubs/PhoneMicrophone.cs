@@ -1,5 +1,5 @@
 /*
- * Stand-in for the phone's microphone: the phone's hands out 16000 samples a second and nothing
+ * Stand-in for the phone's microphone, which hands out 16000 samples a second and nothing
  * else, and the tuner's analysis is sized for that rate. MonoGame's microphones capture at 44100 Hz
  * and keep that rate in a private field, which OpenAL capture, SampleRate and GetSampleSizeInBytes
  * all read, so each of Microphone.All is set to the phone's rate by reflection before the tuner
