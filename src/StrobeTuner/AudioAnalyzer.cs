@@ -130,11 +130,9 @@ namespace StrobeTuner
             get { return m_wheelFrequency; }
             set
             {
+                lock (internalDataLock)
                 {
-                    lock (internalDataLock)
-                    {
-                        m_wheelFrequency = value;
-                    }
+                    m_wheelFrequency = value;
                 }
             }
         }
@@ -148,11 +146,9 @@ namespace StrobeTuner
             get { return m_strobeTickWidth; }
             set
             {
+                lock (internalDataLock)
                 {
-                    lock (internalDataLock)
-                    {
-                        m_strobeTickWidth = value;
-                    }
+                    m_strobeTickWidth = value;
                 }
             }
         }
@@ -178,7 +174,7 @@ namespace StrobeTuner
         private int m_fftWindowUltraLowFreq = 8192;
         private int m_fftWindowLowFreq = 4096;
         private int m_fftWindowHighFreq = 2048;
-        private int m_fftWindowcCrossover = 200; // Hz
+        private int m_fftWindowCrossover = 200; // Hz
 
         // At ultra low freq, we need to use a different bucket size 
         // because of leakage. The crossover is so we only add a little
@@ -277,7 +273,7 @@ namespace StrobeTuner
         /// </summary>
         public KeyValuePair<double, double> GuessFrequency(double hintFreq)
         {
-            double guessedFrequency = 0;
+            double chosenMagnitude = 0;
             lock (internalDataLock)
             {
                 // When there is no spectrum, m_topFrequencies keeps its previous contents. Checked
@@ -293,36 +289,35 @@ namespace StrobeTuner
                 return new KeyValuePair<double, double>(0, 0);
             }
 
-            // Key is a peak frequency and Value its log10 magnitude: maxAmplitude starts as the
-            // strongest peak's frequency, maxFundamental as its magnitude and minAmplitude as the
-            // weakest kept peak's magnitude.
-            double maxAmplitude=m_topFrequencies.First().Key;
-            double maxFundamental =m_topFrequencies.First().Value;
-            double minAmplitude=m_topFrequencies.Last().Value;
+            // Key is a peak frequency and Value its log10 magnitude: the chosen peak starts as the
+            // strongest one.
+            double chosenFrequency=m_topFrequencies.First().Key;
+            double maxMagnitude =m_topFrequencies.First().Value;
+            double minMagnitude=m_topFrequencies.Last().Value;
             // Spread of log magnitudes used to score each peak from 0 to 1. When all peaks share
             // one magnitude it is 0, each score is 0/0 = NaN, the comparison below fails and every
             // peak stays a candidate.
-            double minFundamental=maxFundamental-minAmplitude;
-            guessedFrequency=maxFundamental;
+            double magnitudeRange=maxMagnitude-minMagnitude;
+            chosenMagnitude=maxMagnitude;
 
             if (m_topFrequencies.Count>1)
             {
                 foreach (KeyValuePair<double,double> a in m_topFrequencies.Skip(1))
                 {
-                    double amplitudeValue=(a.Value-minAmplitude)/minFundamental;
+                    double score=(a.Value-minMagnitude)/magnitudeRange;
 
-                    double l_AmpReq=0.8;
+                    double requiredScore=0.8;
                     if (m_topFrequencies.First().Key<=400)
                     {
                         if (m_topFrequencies.First().Key>1500)
                         {
-                            l_AmpReq = 0.9;
+                            requiredScore = 0.9;
                         }
                     }
 
                     // The list is sorted by descending magnitude, so the first peak scoring 0.8 or
                     // less ends the scan; no later peak scores higher.
-                    if (amplitudeValue<=l_AmpReq)
+                    if (score<=requiredScore)
                     {
                         break;
                     }
@@ -330,20 +325,18 @@ namespace StrobeTuner
                     {
                         // Among strong peaks the lowest frequency wins, so a lower strong peak
                         // replaces a louder higher one.
-                        if (a.Key<maxAmplitude)
+                        if (a.Key<chosenFrequency)
                         {
-                            maxAmplitude=a.Key;
-                            guessedFrequency=a.Value; 
+                            chosenFrequency=a.Key;
+                            chosenMagnitude=a.Value; 
                         }
                     }
                 }
             }
 
-            KeyValuePair<double, double> retVal = new KeyValuePair<double, double>(
-                maxAmplitude, 
-                guessedFrequency);
-
-            return retVal;
+            return new KeyValuePair<double, double>(
+                chosenFrequency, 
+                chosenMagnitude);
         }
 
         /// <summary>
@@ -358,8 +351,8 @@ namespace StrobeTuner
             double samplesPerSecond, 
             int resultCount)
         {
-            List<KeyValuePair<int, double>> lis = new List<KeyValuePair<int, double>>(resultCount + 2);
-            double bestFreqInLor=double.NegativeInfinity;
+            List<KeyValuePair<int, double>> peaks = new List<KeyValuePair<int, double>>(resultCount + 2);
+            double weakestKeptValue=double.NegativeInfinity;
             // Bucket bound for maxUsefulFreq; e.g. 4800 Hz with 2048 buckets at 8000 samples per
             // second gives 1228 + 1 = 1229, so buckets 1 to 1228 are scanned.
             int maxBucketIndex = Math.Min(spectr.Length,(int)((maxUsefulFreq * spectr.Length) / samplesPerSecond)+1);
@@ -377,24 +370,24 @@ namespace StrobeTuner
                     {
                         spectrumValue = Math.Log10(spectrumValue);
                     }
-                    // Once the list has been trimmed, bestFreqInLor is the weakest kept value, so
+                    // Once the list has been trimmed, weakestKeptValue is the weakest kept value, so
                     // only stronger peaks are added; before that every peak is added.
-                    if (spectrumValue > bestFreqInLor)
+                    if (spectrumValue > weakestKeptValue)
                     {
-                        lis.Add(new KeyValuePair<int, double>(bucket, spectrumValue));
+                        peaks.Add(new KeyValuePair<int, double>(bucket, spectrumValue));
                     }
 
                     // If buckets are added, remove the smallest items from the list
-                    if (lis.Count > resultCount)
+                    if (peaks.Count > resultCount)
                     {
                         // Sorts descending by value and drops everything past resultCount, so
                         // after this step the list holds at most resultCount entries.
-                        lis.Sort((b, a) => a.Value.CompareTo(b.Value));
-                        while (lis.Count > resultCount)
+                        peaks.Sort((b, a) => a.Value.CompareTo(b.Value));
+                        while (peaks.Count > resultCount)
                         {
-                            lis.RemoveAt(resultCount);
+                            peaks.RemoveAt(resultCount);
                         }
-                        bestFreqInLor = lis.ElementAt(resultCount - 1).Value;
+                        weakestKeptValue = peaks.ElementAt(resultCount - 1).Value;
                     }
 
                     // Increment additionnaly
@@ -403,10 +396,10 @@ namespace StrobeTuner
             }
 
             // sort them numerically
-            lis.Sort((b, a) => a.Value.CompareTo(b.Value));
+            peaks.Sort((b, a) => a.Value.CompareTo(b.Value));
             List<KeyValuePair<double, double>> returnResult = 
                 new List<KeyValuePair<double, double>>();
-            foreach (KeyValuePair<int, double> kvp in lis)
+            foreach (KeyValuePair<int, double> kvp in peaks)
             {
                 double freq = GetFrequencyOfPeak(
                     spectr, 
@@ -432,7 +425,7 @@ namespace StrobeTuner
         private static double GetFrequencyOfPeak(double[] spectr, double minUsefulFreq, 
             double samplesPerSecond, int peakIndex)
         {
-            double freq = (samplesPerSecond * peakIndex) / (1.0 * spectr.Length);
+            double freq = (samplesPerSecond * peakIndex) / spectr.Length;
             if ((peakIndex > 0) && (peakIndex < (spectr.Length - 2)))
             {
                 // find the bin to the left and to the right
@@ -476,8 +469,7 @@ namespace StrobeTuner
         /// </summary>
         private static double GetToneStep(double frequency)
         {
-            double result = Math.Log(frequency / GetEqualTemperamentFrequency(NoteNames.C), ToneStep);
-            return result;
+            return Math.Log(frequency / GetEqualTemperamentFrequency(NoteNames.C), ToneStep);
         }
 
         public static double CalibratedA4Frequency = 440.0; /* ~440Hz for A4.  This is adjusted during calibration */
@@ -516,15 +508,15 @@ namespace StrobeTuner
             // Rounding can reach 12: 31.9 Hz has a step of about 11.57, which wraps to C; the
             // octave loop then starts from 16.35 Hz, doubles once to 32.70 because 31.9 > 24.5,
             // and returns C in octave 1.
-            int integerStpes = (int)(toneStep+0.5);
-            while (integerStpes >= 12)
+            int integerSteps = (int)(toneStep+0.5);
+            while (integerSteps >= 12)
             {
-                integerStpes -= 12;
+                integerSteps -= 12;
             }
 
             double nearestStep = 0;
 
-            guessedName = (NoteNames)integerStpes;
+            guessedName = (NoteNames)integerSteps;
             // Both helpers return an octave-0 frequency below 32.70 Hz, which the doubling loop
             // then raises.
             if (equalTemperament)
@@ -780,7 +772,7 @@ namespace StrobeTuner
         {
             int fftWindowSize;
 
-            if (WheelFrequency > m_fftWindowcCrossover)
+            if (WheelFrequency > m_fftWindowCrossover)
             {
                 fftWindowSize = m_fftWindowHighFreq;
             }
@@ -830,10 +822,7 @@ namespace StrobeTuner
         /// </summary>
         private double Butterworth(double X, double Cutoff, double Order)
         {
-            double T;
-
-            T = 1 * Math.Sqrt((1 / (1 + (Math.Pow(X / Cutoff, (2 * Order))))));
-            return T;
+            return Math.Sqrt(1 / (1 + Math.Pow(X / Cutoff, 2 * Order)));
         }
 
         /// <summary>
@@ -950,10 +939,9 @@ namespace StrobeTuner
             while (f > (targetFrequency * 1.5))
                 f /= 2.0;
 
-            // The same ratio as ToneStep, one equal-tempered semitone; each side scales by its own
-            // semitone, since the one below is narrower in Hz than the one above.
-            double freqUp = targetFrequency * 1.0594630943593;
-            double freqDown = targetFrequency / 1.0594630943593;
+            // Each side scales by its own semitone, since the one below is narrower in Hz than the one above.
+            double freqUp = targetFrequency * ToneStep;
+            double freqDown = targetFrequency / ToneStep;
 
             // return in-tuneness similar to way a tuning meter would work
             // IE, zero (for in tune) to 1 or -1, at which point its a half
@@ -991,8 +979,8 @@ namespace StrobeTuner
             if (topFrequencies.Count > 0)
             {
                 double mainMag = topFrequencies.First().Value;
-                double freqUp = targetFrequency * 1.0594630943593;
-                double freqDown = targetFrequency / 1.0594630943593;
+                double freqUp = targetFrequency * ToneStep;
+                double freqDown = targetFrequency / ToneStep;
                 foreach (KeyValuePair<double, double> kvp in topFrequencies.Take(6))
                 {
                     double ratio = mainMag - kvp.Value;
@@ -1039,7 +1027,7 @@ namespace StrobeTuner
         /// and returns 0 below C1. Example, equal temperament: 440 Hz passes C1 32.70, C2 65.41, C3
         /// 130.81 and C4 261.63 but not C5 523.25, giving 4.
         /// </summary>
-        public static int GetOctaveNumber__foo(double frequency, bool isEqualTempered, NoteNames justRoot)
+        public static int GetOctaveNumber(double frequency, bool isEqualTempered, NoteNames justRoot)
         {
             double test = isEqualTempered?GetEqualTemperamentFrequency(NoteNames.C):GetJustTemperamentFrequency(NoteNames.C, justRoot);
             int result = 0;
@@ -1059,9 +1047,8 @@ namespace StrobeTuner
         /// </summary>
         public static double GetEqualTemperamentFrequency(NoteNames noteName)
         {
-            double power = (((int)noteName)) / 12.0;
-            double freq = C0Frequency * Math.Pow(2, power);
-            return freq;
+            double power = (int)noteName / 12.0;
+            return C0Frequency * Math.Pow(2, power);
         }
 
         /// <summary>
