@@ -220,7 +220,7 @@ namespace StrobeTuner
                         width = (int)((len / numBars) - 2);
                         for (int i = 0; i < numBars; i++)
                         {
-                            double angle = (double)i * incr;
+                            double angle = i * incr;
                             int cpx = cx + (int)(rad * Math.Cos(angle));
                             int cpy = cy + (int)(rad * Math.Sin(angle));
                             spriteBatch.Draw(textureLed, new Rectangle(cpx - (width / 2), cpy - (width / 2),
@@ -241,7 +241,7 @@ namespace StrobeTuner
             }
         }
 
-        public void UdpateSpectrogram(AudioAnalyzer adp, GraphicsDevice g)
+        public void UpdateSpectrogram(AudioAnalyzer adp, GraphicsDevice g)
         {
             if (textureSpectro == null)
             {
@@ -252,24 +252,24 @@ namespace StrobeTuner
             // Do some logarithmic smoothing magic here!
             double maxPower = 0;
             double minPower = 0;
-            double[] strobeData = new double[w];
-            // 5.6 - The spectrum data is no longer linear, it goes up to nyquist frequency, but we onl care about low frequencies.
+            double[] columnPowers = new double[w];
+            // The spectrum data is no longer linear, it goes up to nyquist frequency, but we onl care about low frequencies.
             // So we limit the drawing to 0 .. 10Khz, which is half the data. (other half is pretty much empty)
-            double dataLenghtForDisplay = 0.5;
+            double dataLengthForDisplay = 0.5;
             int lastIdx = 0;
 
-            for (int j = 1; j < (adp.SpectroData.Length * dataLenghtForDisplay); j++)
+            for (int j = 1; j < (adp.SpectroData.Length * dataLengthForDisplay); j++)
             {
-                int idx = (int)(Math.Log10(1 + (j) * 9 / (adp.SpectroData.Length * dataLenghtForDisplay)) * w);
-                strobeData[idx] += adp.SpectroData[j];
+                int idx = (int)(Math.Log10(1 + (j) * 9 / (adp.SpectroData.Length * dataLengthForDisplay)) * w);
+                columnPowers[idx] += adp.SpectroData[j];
                 for (int i = lastIdx + 1; i < idx; i++)
                 {
                     double ratio = (((double)i - lastIdx) / ((double)idx - lastIdx));
-                    strobeData[i] = strobeData[lastIdx] + ratio * (strobeData[idx] - strobeData[lastIdx]);
+                    columnPowers[i] = columnPowers[lastIdx] + ratio * (columnPowers[idx] - columnPowers[lastIdx]);
                 }
                 lastIdx = idx;
-                maxPower = Math.Max(maxPower, strobeData[idx]);
-                minPower = Math.Min(minPower, strobeData[idx]);
+                maxPower = Math.Max(maxPower, columnPowers[idx]);
+                minPower = Math.Min(minPower, columnPowers[idx]);
             }
             Color[] cols = new Color[textureSpectro.Width * textureSpectro.Height];
             textureSpectro.GetData<Color>(cols);
@@ -278,7 +278,7 @@ namespace StrobeTuner
             {
                 for (int i = 0; i < w; i++)
                 {
-                    double d = (strobeData[i] - minPower) / (maxPower - minPower);
+                    double d = (columnPowers[i] - minPower) / (maxPower - minPower);
                     d = Math.Log10(1 + d * 9);
                     Color col = SpectrogramGradient.GetColor(d);
                     cols[textureSpectro.Width * textureSpectro.Height - textureSpectro.Width + i] = col;
@@ -297,7 +297,7 @@ namespace StrobeTuner
                 if (adp.SpectroData != null)
                 {
                     if (StrobeTunerApp.SpectrogramMode == SpectrogramDisplayMode.Roll)
-                        this.UdpateSpectrogram(adp, g);
+                        this.UpdateSpectrogram(adp, g);
                 }
                 if (adp.StrobeData != null)
                 {
@@ -345,22 +345,22 @@ namespace StrobeTuner
             {
                 outOfTuneAmount += 0.06;
                 // left meter
-                int textWidth = textureLeftMeter.Width;
-                int left = screenX - textWidth;
-                int amountToShow = (int)(Math.Min(1, Math.Abs(outOfTuneAmount)) * textWidth);
-                int right = left + (textWidth - amountToShow);
+                int meterWidth = textureLeftMeter.Width;
+                int left = screenX - meterWidth;
+                int amountToShow = (int)(Math.Min(1, Math.Abs(outOfTuneAmount)) * meterWidth);
+                int right = left + (meterWidth - amountToShow);
                 // Draw Meter
-                spriteBatch.Draw(textureLeftMeter, new Vector2(right, screenY), new Rectangle?(new Rectangle(textWidth - amountToShow, 0, amountToShow, textureLeftMeter.Height)), Color.White);
+                spriteBatch.Draw(textureLeftMeter, new Vector2(right, screenY), new Rectangle(meterWidth - amountToShow, 0, amountToShow, textureLeftMeter.Height), Color.White);
             }
             else if (outOfTuneAmount > 0.06)
             {
                 outOfTuneAmount -= 0.06;
                 // right meter
-                int textWidth = textureRightMeter.Width;
+                int meterWidth = textureRightMeter.Width;
                 int left = screenX + textureInTune.Width;
-                int amountToShow = (int)(Math.Min(1, outOfTuneAmount) * textWidth);
+                int amountToShow = (int)(Math.Min(1, outOfTuneAmount) * meterWidth);
                 // Draw Meter
-                spriteBatch.Draw(textureRightMeter, new Vector2(left, screenY), new Rectangle?(new Rectangle(0, 0, amountToShow, textureRightMeter.Height)), Color.White);
+                spriteBatch.Draw(textureRightMeter, new Vector2(left, screenY), new Rectangle(0, 0, amountToShow, textureRightMeter.Height), Color.White);
             }
             if (StrobeTunerApp.ShowDebugInfo)
             {
