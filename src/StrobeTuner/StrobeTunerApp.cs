@@ -798,43 +798,43 @@ namespace StrobeTuner
                                 reader.Read();
                                 reader.ReadToFollowing("StrobeTunerSettings");
                                 reader.MoveToFirstAttribute();
-                                bool temp = false;
-                                if (reader.Name == "Auto" && Boolean.TryParse("" + reader.Value, out temp))
+                                bool auto = false;
+                                if (reader.Name == "Auto" && Boolean.TryParse("" + reader.Value, out auto))
                                 {
-                                    m_buttonAutoTune.IsSelected = temp;
+                                    m_buttonAutoTune.IsSelected = auto;
                                 }
                                 reader.MoveToNextAttribute();
-                                bool temp2 = true;
-                                if (reader.Name == "Equal" && Boolean.TryParse("" + reader.Value, out temp2))
+                                bool equal = true;
+                                if (reader.Name == "Equal" && Boolean.TryParse("" + reader.Value, out equal))
                                 {
-                                    m_comboTemperament.CurrentSelection = (temp2) ? (int)Temperament.Equal : (int)Temperament.Just;
+                                    m_comboTemperament.CurrentSelection = (equal) ? (int)Temperament.Equal : (int)Temperament.Just;
                                     m_comboTemperament_SelectionChanged(null, new Vector2(0, 0));
                                 }
                                 reader.MoveToNextAttribute();
-                                int temp3 = 0;
-                                if (reader.Name == "RootKey" && Int32.TryParse("" + reader.Value, out temp3))
+                                int rootKey = 0;
+                                if (reader.Name == "RootKey" && Int32.TryParse("" + reader.Value, out rootKey))
                                 {
-                                    m_comboRoot.CurrentSelection = temp3;
+                                    m_comboRoot.CurrentSelection = rootKey;
                                     m_comboRoot_SelectionChanged(null, new Vector2(0, 0));
                                 }
                                 reader.MoveToNextAttribute();
-                                int temp4;
-                                if (reader.Name == "CurrentNote" && Int32.TryParse("" + reader.Value, out temp4))
+                                int note;
+                                if (reader.Name == "CurrentNote" && Int32.TryParse("" + reader.Value, out note))
                                 {
-                                    noteName = (AudioAnalyzer.NoteNames)temp4;
+                                    noteName = (AudioAnalyzer.NoteNames)note;
                                 }
                                 reader.MoveToNextAttribute();
-                                int temp5;
-                                if (reader.Name == "CurrentOctave" && Int32.TryParse("" + reader.Value, out temp5))
+                                int octave;
+                                if (reader.Name == "CurrentOctave" && Int32.TryParse("" + reader.Value, out octave))
                                 {
-                                    currentOctave = temp5;
+                                    currentOctave = octave;
                                 }
                                 SetFrequency(noteName, currentOctave);
                                 reader.MoveToNextAttribute();
-                                bool temp6 = true;
+                                bool showSpectro = true;
                                 if (reader.Name == "ShowSpectro")
                                 {
-                                    bool.TryParse("" + reader.Value, out temp6);
+                                    bool.TryParse("" + reader.Value, out showSpectro);
                                 }
                                 reader.MoveToNextAttribute();
                                 int temp7 = 0;
@@ -879,7 +879,7 @@ namespace StrobeTuner
                             writer.WriteStartDocument();
                             writer.WriteStartElement("StrobeTunerSettings");
                             writer.WriteAttributeString("Auto", m_buttonAutoTune.IsSelected.ToString());
-                            writer.WriteAttributeString("Equal", (m_comboTemperament.CurrentSelection == (int)Temperament.Equal) ? true.ToString() : false.ToString());
+                            writer.WriteAttributeString("Equal", (m_comboTemperament.CurrentSelection == (int)Temperament.Equal).ToString());
                             writer.WriteAttributeString("RootKey", m_comboRoot.CurrentSelection.ToString());
                             writer.WriteAttributeString("CurrentNote", ((int)noteName).ToString());
                             writer.WriteAttributeString("CurrentOctave", currentOctave.ToString());

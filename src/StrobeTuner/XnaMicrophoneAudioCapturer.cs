@@ -122,12 +122,11 @@ namespace StrobeTuner
 
             AlignedDataReady = false;
 
-            var thisId = m_microphoneId;
             try
             {
                 // If no matching microphone is connected, the result is null, and both
                 // StartMicrophone and BufferReady then return at once.
-                activeMicrophone = PickFirstConnectedMicrophone(thisId);
+                activeMicrophone = PickFirstConnectedMicrophone(m_microphoneId);
 
                 if (activeMicrophone != null)
                 {
