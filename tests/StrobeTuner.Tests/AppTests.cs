@@ -1,5 +1,5 @@
 /*
- * The program's jobs, each through the program as a user starts it, with the microphone,
+ * What the program does, each through the program as a user starts it, with the microphone,
  * touch-screen and Back-key stand-ins, then the rules they rest on.
  */
 using System;
