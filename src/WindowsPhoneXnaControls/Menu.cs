@@ -85,20 +85,20 @@ namespace WindowsPhoneXnaControls
 
 		public MenuItem AppendItem(int commandId, string text)
 		{
-			MenuItem menu = new MenuItem(Game, m_menuItemTemplate, this);
-			menu.CommandId = commandId;
-			menu.Text = text;
-			m_manager.AddControl(menu);
-			m_menuItems.Add(menu);
-			menu.ButtonClicked += new ControlEventHandler(menuItem_ButtonClicked);
-			return menu;
+			MenuItem item = new MenuItem(Game, m_menuItemTemplate, this);
+			item.CommandId = commandId;
+			item.Text = text;
+			m_manager.AddControl(item);
+			m_menuItems.Add(item);
+			item.ButtonClicked += new ControlEventHandler(menuItem_ButtonClicked);
+			return item;
 		}
 
 		void menuItem_ButtonClicked(BaseControl control, Vector2 p)
 		{
-			MenuItem menu = (MenuItem)control;
+			MenuItem item = (MenuItem)control;
 			if (MenuItemSelected != null)
-				MenuItemSelected(menu, menu.CommandId);
+				MenuItemSelected(item, item.CommandId);
 
 			HideMenu(m_lastUpdateGameTime);			
 		}
