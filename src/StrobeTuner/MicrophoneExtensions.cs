@@ -12,7 +12,7 @@ namespace StrobeTuner
         {
             try
             {
-                var ms = microphone.State;
+                _ = microphone.State;
                 return true;
             }
             catch (NoMicrophoneConnectedException)
