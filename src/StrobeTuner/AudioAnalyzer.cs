@@ -370,8 +370,8 @@ namespace StrobeTuner
                     {
                         spectrumValue = Math.Log10(spectrumValue);
                     }
-                    // Once the list has been trimmed, weakestKeptValue is the weakest kept value, so
-                    // only stronger peaks are added; before that every peak is added.
+                    // Once the list has been trimmed, only peaks stronger than the weakest kept one
+                    // are added; before that every peak is added.
                     if (spectrumValue > weakestKeptValue)
                     {
                         peaks.Add(new KeyValuePair<int, double>(bucket, spectrumValue));
@@ -939,7 +939,8 @@ namespace StrobeTuner
             while (f > (targetFrequency * 1.5))
                 f /= 2.0;
 
-            // Each side scales by its own semitone, since the one below is narrower in Hz than the one above.
+            // Each side scales by its own semitone, since the one below is narrower in Hz than the
+            // one above.
             double freqUp = targetFrequency * ToneStep;
             double freqDown = targetFrequency / ToneStep;
 
